@@ -713,4 +713,24 @@ namespace ELTENOR.Superlite.Helpers
             };
         }
     }
+
+    /// <summary>
+    /// One encrypted chunk waiting in FileSend's queue.
+    /// </summary>
+    class ChunkQueueItem
+    {
+        public int Id { get; set; }
+        public string ChunkData { get; set; }
+    }
+
+    class FileHelper
+    {
+        /// <summary>
+        /// True when another handle holds the file open.
+        /// </summary>
+        public bool IsFileLocked(string filePath)
+        {
+            return new FileInfo(filePath).FileIsLocked();
+        }
+    }
 }
