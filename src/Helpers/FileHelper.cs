@@ -59,6 +59,7 @@ namespace ELTENOR.Superlite.Helpers
             recipientIdentifier = recipientIdentifier.Split('.')[0];
 
             curFileName = Path.GetFileName(filePath);
+            chunksSent = 0;
             RaiseUIEvent();
             Serilog.Log.Information("Processing file " + filePath + " to " + Program.profile.ProfileIdentifier);
 
@@ -137,7 +138,7 @@ namespace ELTENOR.Superlite.Helpers
                 //Modify maxConcTransfers if remote device specifies less concurrency
                 if (beginRequest.MaxConcurrentTransfers < maxConcTransfers)
                 {
-                    Serilog.Log.Information("Receiving endpoint has requested only " + maxConcTransfers + " chunk(s) to be sent concurrently.");
+                    Serilog.Log.Information("Receiving endpoint has requested only " + beginRequest.MaxConcurrentTransfers + " chunk(s) to be sent concurrently.");
                     maxConcTransfers = beginRequest.MaxConcurrentTransfers;
                 }
 
@@ -213,6 +214,7 @@ namespace ELTENOR.Superlite.Helpers
 
                             //Increment # of chunks sent and the total bytes read
                             curChunk++;
+                            chunksSent++;
                             // Chunk ids are zero-based, matching the order the file was read in.
                             totalBytesRead += bytesRead;
 
@@ -240,7 +242,6 @@ namespace ELTENOR.Superlite.Helpers
                             }
 
                             //Raise UI Update
-                            chunksSent++;
                             RaiseUIEvent();
                         }
                     }
