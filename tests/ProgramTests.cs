@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using ELTENOR.Superlite.Extensions;
 using ELTENOR.Superlite.Helpers;
 using ELTENOR.Superlite.Services;
@@ -79,6 +80,25 @@ namespace ELTENOR.Superlite.Tests
 
             Assert.Equal(1, result.Code);
             Assert.EndsWith("Attempted to transfer empty (0 byte) file.", result.Output.Trim());
+        }
+
+        [Fact]
+        public void FailingChunkWorkerFailsTheFileInsteadOfHanging()
+        {
+            string file = WriteFile("unsent", new Random().NextBytes, 1000);
+            string retryAttempts = System.Configuration.ConfigurationManager.AppSettings["RetryAttempts"];
+            System.Configuration.ConfigurationManager.AppSettings.Set("RetryAttempts", null);
+            try
+            {
+                var send = System.Threading.Tasks.Task.Run(() => Run("alice@example.com", "1234", "send", file));
+
+                Assert.True(send.Wait(TimeSpan.FromSeconds(60)));
+                Assert.Equal((1, "Failed to transfer file"), (send.Result.Code, send.Result.Output.Trim().Split('\n').Last()));
+            }
+            finally
+            {
+                System.Configuration.ConfigurationManager.AppSettings.Set("RetryAttempts", retryAttempts);
+            }
         }
 
         [Fact]

@@ -17,7 +17,7 @@ namespace ELTENOR.Superlite.Extensions
                 //Try to open a read only read file handle
                 stream = file.Open(FileMode.Open, FileAccess.Read, FileShare.None);
             }
-            catch (IOException)
+            catch (IOException ex) when (!(ex is FileNotFoundException || ex is DirectoryNotFoundException))
             {
                 //File is already locked
                 return true;

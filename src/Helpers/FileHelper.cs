@@ -114,7 +114,7 @@ namespace ELTENOR.Superlite.Helpers
                 // stripped.
                 if (tmpFileID.Length != 36)
                 {
-                    Serilog.Log.Error(tmpFileID, "Invalid Filename Receieved From BeginRequest");
+                    Serilog.Log.Error("Invalid Filename Receieved From BeginRequest: {0}", tmpFileID);
                     throw new Exception("Invalid Filename.");
                 }
 
@@ -166,7 +166,8 @@ namespace ELTENOR.Superlite.Helpers
                 // Setup an action block which is our chunk transfer worker.
                 // Each queued chunk is sent via SendChunk, which retries as configured in appsettings (RetryAttempts).
                 // In addition we set MaxDegOfPar to the agreed number of concurrent transfers
-                var sendBlock = new System.Threading.Tasks.Dataflow.ActionBlock<ChunkQueueItem>(data => { var chunkLog = SendChunk(fileHash, data.Id, totalChunks, data.ChunkData, recipientIdentifier, encChunkPassword, out bool ChunkSuccess); lock (sendingLogEntries) { sendingLogEntries.AddRange(chunkLog); } if (!ChunkSuccess) chunkErrors = true; System.Threading.Interlocked.Increment(ref sentChunks); }, new System.Threading.Tasks.Dataflow.ExecutionDataflowBlockOptions { MaxDegreeOfParallelism = maxConcTransfers });
+                // A chunk that throws counts as failed and as done, so the wait below still ends
+                var sendBlock = new System.Threading.Tasks.Dataflow.ActionBlock<ChunkQueueItem>(data => { try { var chunkLog = SendChunk(fileHash, data.Id, totalChunks, data.ChunkData, recipientIdentifier, encChunkPassword, out bool ChunkSuccess); lock (sendingLogEntries) { sendingLogEntries.AddRange(chunkLog); } if (!ChunkSuccess) chunkErrors = true; } catch (Exception) { chunkErrors = true; } finally { System.Threading.Interlocked.Increment(ref sentChunks); } }, new System.Threading.Tasks.Dataflow.ExecutionDataflowBlockOptions { MaxDegreeOfParallelism = maxConcTransfers });
                 System.Threading.Tasks.Dataflow.DataflowBlock.LinkTo(bufferBlock, sendBlock);
 
                 // If totalChunks is 0 (i.e. a 0 byte file) - skip all this 
@@ -509,8 +510,7 @@ namespace ELTENOR.Superlite.Helpers
         private RestSharp.RestClient client;
 
         /// <summary>
-        /// If building the URL fails the error is swallowed and the client gets an empty base URL,
-        /// so the requests that follow fail.
+        /// If building the URL fails the error is passed on to the caller.
         /// </summary>
         public TransferHelper(string recipientIdentifier)
         {
@@ -523,6 +523,7 @@ namespace ELTENOR.Superlite.Helpers
             }
             catch (Exception)
             {
+                throw;
             }
             client = new RestSharp.RestClient(ep);
         }
