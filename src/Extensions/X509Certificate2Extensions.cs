@@ -4,7 +4,7 @@ using System.Text;
 
 namespace ELTENOR.Superlite.Extensions
 {
-    public static class X5092Certificate2Extensions
+    public static class X509Certificate2Extensions
     {
         /// <summary>
         /// Despite the name, this exports the whole certificate as PEM text, not only the public
