@@ -9,12 +9,11 @@ namespace ELTENOR.Superlite.Extensions
 
         public static string ToSentenceCase(this string input)
         {
-            // Everything is lowercased first, so acronyms and proper nouns lose their capitals.
-            string step1 = input.ToLower();
             // Capitalises the first letter of the text and the character after each full stop and
             // whitespace.
             System.Text.RegularExpressions.Regex regex = new System.Text.RegularExpressions.Regex(@"(^[a-z])|\.\s+(.)", System.Text.RegularExpressions.RegexOptions.ExplicitCapture);
-            return regex.Replace(step1, s => s.Value.ToUpper());
+            // Everything is lowercased first, so acronyms and proper nouns lose their capitals.
+            return regex.Replace(input.ToLower(), s => s.Value.ToUpper());
         }
 
         public static string MD5Hash(this string input)

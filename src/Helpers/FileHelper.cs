@@ -180,7 +180,7 @@ namespace ELTENOR.Superlite.Helpers
                         // Read the file in as chunks
                         if (fileSize < chunkSize)
                         {
-                            chunkSize = Convert.ToInt32(fileSize);
+                            chunkSize = fileSize;
                         }
 
                         //Create a reader buffer for the length of a chunk
