@@ -13,9 +13,8 @@ namespace ELTENOR.Superlite.Extensions
             String[] suffix = new String[] { "B", "KB", "MB", "GB", "TB" };
             int i = 0;
 
-            // The i < bytes - 1 guard keeps the index within the five suffixes for int-sized
-            // values.
-            while (bytes >= 1024 && i < bytes - 1)
+            // The guard keeps the index within the five suffixes.
+            while (bytes >= 1024 && i < suffix.Length - 1)
             {
                 bytes /= 1024;
                 i++;
