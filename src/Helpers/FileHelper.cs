@@ -202,11 +202,11 @@ namespace ELTENOR.Superlite.Helpers
                             Serilog.Log.Debug("Reading Chunk {0}/{1}", curChunk, totalChunks);
 
                             // Convert the chunk that we have just been read from file as a byte array to base64
-                            string createBase64 = Convert.ToBase64String(buffer);
+                            string chunkBase64 = Convert.ToBase64String(buffer);
                             Serilog.Log.Debug("Encrypting Chunk {0}/{1}", curChunk, totalChunks);
 
                             // Perform symmetric encryption cipher
-                            string encryptedString = EncryptViaCipher.Encrypt(createBase64, passPhrase);
+                            string encryptedString = EncryptViaCipher.Encrypt(chunkBase64, passPhrase);
 
                             Serilog.Log.Debug("Adding Chunk To Queue {0}/{1}", curChunk, totalChunks);
 
