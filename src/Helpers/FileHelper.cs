@@ -514,17 +514,9 @@ namespace ELTENOR.Superlite.Helpers
         /// </summary>
         public TransferHelper(string recipientIdentifier)
         {
-            string ep = "";
-            try
-            {
-                //Compile our endpoint URL
-                ep = "https://" + recipientIdentifier + "." + EncryptViaCipher.Decrypt(System.Configuration.ConfigurationManager.AppSettings["PrivateNetworkDomain"], Program.EncryptionPassword) + "/Comms/";
-                Serilog.Log.Debug("Opening connection to " + ep);
-            }
-            catch (Exception)
-            {
-                throw;
-            }
+            //Compile our endpoint URL
+            string ep = "https://" + recipientIdentifier + "." + EncryptViaCipher.Decrypt(System.Configuration.ConfigurationManager.AppSettings["PrivateNetworkDomain"], Program.EncryptionPassword) + "/Comms/";
+            Serilog.Log.Debug("Opening connection to " + ep);
             client = new RestSharp.RestClient(ep);
         }
 
